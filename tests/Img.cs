@@ -44,7 +44,7 @@ namespace SolvaLio.PhotoHelper.Tests
             b.AddRange(Num(1, 2, little));
             b.AddRange(Entry(0x9003, 2, 20, 80, little));
             b.AddRange(Num(0, 4, little));
-            b.AddRange(Encoding.ASCII.GetBytes((date ?? "0000:00:00 00:00:00") + "\0"));
+            b.AddRange(Encoding.ASCII.GetBytes(date + "\0"));
             return b.ToArray();
         }
 
