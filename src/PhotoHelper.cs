@@ -89,7 +89,7 @@ namespace SolvaLio.PhotoHelper
                     // The trailing slash makes "./fileName" resolve inside dir rather than next to
                     // it.
                     Uri baseUri = new Uri("file:///" + dir.Replace('\\', '/') + "/");
-                    return new FontFamily(baseUri, "./" + fileName);
+                    return new FontFamily(baseUri, "./" + fileName + "#" + family);
                 }
             }
             catch (Exception) { }
@@ -281,6 +281,7 @@ namespace SolvaLio.PhotoHelper
                 // Fill bytes and stray data between markers are skipped one at a time.
                 if (b[pos] != 0xFF) { pos++; continue; }
                 byte m = b[pos + 1];
+                if (m == 0xFF) { pos++; continue; }                                              // 标记前的 0xFF 填充字节
                 // SOI, TEM and RST0..7 are bare markers with no length field.
                 if (m == 0xD8 || m == 0x01 || (m >= 0xD0 && m <= 0xD7)) { pos += 2; continue; }  // 无段长
                 if (m == 0xD9) break;                                                            // EOI
