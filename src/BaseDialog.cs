@@ -3,6 +3,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
+using System.Windows.Interop;
+using System.Windows.Media;
 using System.Windows.Shell;
 
 namespace SolvaLio.PhotoHelper
@@ -28,8 +30,7 @@ namespace SolvaLio.PhotoHelper
             ResizeMode = ResizeMode.NoResize;
             ShowInTaskbar = false;
 
-            Background = new System.Windows.Media.SolidColorBrush(
-                (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#FFFFFF"));
+            Background = Palette.BrushWhite;
             FontFamily = Palette.FontMain;
             Foreground = Palette.BrushFgBody;
 
@@ -56,9 +57,9 @@ namespace SolvaLio.PhotoHelper
                     // constructor. The final 4 is the byte size of the int value. Where the
                     // attribute is unsupported, the call just returns an error code, which is
                     // ignored.
-                    IntPtr h2 = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+                    IntPtr hwnd = new WindowInteropHelper(this).Handle;
                     int corner = 2;
-                    Dwm.DwmSetWindowAttribute(h2, 33, ref corner, 4);
+                    Dwm.DwmSetWindowAttribute(hwnd, 33, ref corner, 4);
                 }
                 catch (Exception) { }
             };
@@ -74,8 +75,7 @@ namespace SolvaLio.PhotoHelper
             // With LastChildFill off, the close button docks right at its fixed 40 px width
             // instead of stretching.
             top.LastChildFill = false;
-            top.Background = new System.Windows.Media.SolidColorBrush(
-                (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#F8FAFC"));
+            top.Background = Palette.BrushBgMain;
 
             TextBlock t = new TextBlock();
             t.Text = title;
@@ -83,8 +83,7 @@ namespace SolvaLio.PhotoHelper
             t.FontFamily = Palette.FontMedium;
             t.VerticalAlignment = VerticalAlignment.Center;
             t.Margin = new Thickness(14, 0, 0, 0);
-            t.Foreground = new System.Windows.Media.SolidColorBrush(
-                (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#1A1A1A"));
+            t.Foreground = Palette.BrushFgStrong;
             top.Children.Add(t);
 
             Button btnClose = new Button();
@@ -96,30 +95,28 @@ namespace SolvaLio.PhotoHelper
             // The button is not focusable, so clicking it does not take focus from the dialog
             // content.
             btnClose.Focusable = false;
-            btnClose.Cursor = System.Windows.Input.Cursors.Hand;
-            btnClose.Background = System.Windows.Media.Brushes.Transparent;
-            btnClose.Foreground = new System.Windows.Media.SolidColorBrush(
-                (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#1A1A1A"));
+            btnClose.Cursor = Cursors.Hand;
+            btnClose.Background = Brushes.Transparent;
+            btnClose.Foreground = Palette.BrushFgStrong;
 
             ControlTemplate tpl = new ControlTemplate(typeof(Button));
-            System.Windows.FrameworkElementFactory bd = new System.Windows.FrameworkElementFactory(typeof(Border));
+            FrameworkElementFactory bd = new FrameworkElementFactory(typeof(Border));
             // The Border is named so the hover trigger's first setter can target it.
             bd.Name = "bd";
-            bd.SetValue(Border.BackgroundProperty, System.Windows.Media.Brushes.Transparent);
-            System.Windows.FrameworkElementFactory tp = new System.Windows.FrameworkElementFactory(typeof(System.Windows.Controls.TextBlock));
-                // Content and Foreground are bound to the button, so the white Foreground set on
-                // hover reaches the glyph.
-                tp.SetBinding(System.Windows.Controls.TextBlock.TextProperty, new System.Windows.Data.Binding("Content") { RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.TemplatedParent) });
-                tp.SetBinding(System.Windows.Controls.TextBlock.ForegroundProperty, new System.Windows.Data.Binding("Foreground") { RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.TemplatedParent) });
-            tp.SetValue(System.Windows.FrameworkElement.HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
-            tp.SetValue(System.Windows.FrameworkElement.VerticalAlignmentProperty, System.Windows.VerticalAlignment.Center);
+            bd.SetValue(Border.BackgroundProperty, Brushes.Transparent);
+            FrameworkElementFactory tp = new FrameworkElementFactory(typeof(TextBlock));
+            // Content and Foreground are bound to the button, so the white Foreground set on
+            // hover reaches the glyph.
+            tp.SetBinding(TextBlock.TextProperty, new Binding("Content") { RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent) });
+            tp.SetBinding(TextBlock.ForegroundProperty, new Binding("Foreground") { RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent) });
+            tp.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
+            tp.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
             bd.AppendChild(tp);
             tpl.VisualTree = bd;
-            System.Windows.Trigger hot = new System.Windows.Trigger { Property = System.Windows.UIElement.IsMouseOverProperty, Value = true };
-            hot.Setters.Add(new System.Windows.Setter(System.Windows.Controls.Border.BackgroundProperty,
-                new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#C42B1C")), "bd"));
+            Trigger hot = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
+            hot.Setters.Add(new Setter(Border.BackgroundProperty, Palette.BrushCloseHover, "bd"));
             // This setter has no target name, so it applies to the Button itself.
-            hot.Setters.Add(new System.Windows.Setter(System.Windows.Controls.Control.ForegroundProperty, System.Windows.Media.Brushes.White));
+            hot.Setters.Add(new Setter(Control.ForegroundProperty, Brushes.White));
             tpl.Triggers.Add(hot);
             btnClose.Template = tpl;
 
@@ -176,8 +173,7 @@ namespace SolvaLio.PhotoHelper
             msg.Text = message;
             msg.FontFamily = Palette.FontMedium;
             msg.FontSize = 13;
-            msg.Foreground = new System.Windows.Media.SolidColorBrush(
-                (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#333333"));
+            msg.Foreground = Palette.BrushFgBody;
 
             Grid.SetRow(msg, 0);
             g.Children.Add(msg);
@@ -188,14 +184,13 @@ namespace SolvaLio.PhotoHelper
             btns.Margin = new Thickness(0, 18, 0, 0);
             Grid.SetRow(btns, 1);
 
-            Button cancel = DlgButton("取消", "#E5E7EB", new System.Windows.Media.SolidColorBrush(
-                (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#1A1A1A")));
+            Button cancel = DlgButton("取消", Palette.BTN_CANCEL_BG, Palette.BrushFgStrong);
             // Setting DialogResult is valid only on a dialog shown with ShowDialog; it closes the
             // dialog and becomes the return value. Closing by the title button or Escape also
             // returns false.
             cancel.Click += delegate { DialogResult = false; };
 
-            Button ok = DlgButton(okText, "#F97316", System.Windows.Media.Brushes.White);
+            Button ok = DlgButton(okText, Palette.ORANGE, Palette.BrushWhite);
             ok.Click += delegate { DialogResult = true; };
 
             btns.Children.Add(cancel);
@@ -207,7 +202,7 @@ namespace SolvaLio.PhotoHelper
         /// <summary>
         /// The 8 px left margin spaces neighbouring buttons in the right-aligned row.
         /// </summary>
-        internal static Button DlgButton(string text, string bg, System.Windows.Media.Brush fg)
+        internal static Button DlgButton(string text, string bg, Brush fg)
         {
             Button b = new Button();
             b.Content = text;
@@ -215,11 +210,10 @@ namespace SolvaLio.PhotoHelper
             b.Margin = new Thickness(8, 0, 0, 0);
             b.FontFamily = Palette.FontMedium;
             b.FontSize = 14;
-            b.Background = new System.Windows.Media.SolidColorBrush(
-                (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(bg));
+            b.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(bg));
             b.Foreground = fg;
             b.BorderThickness = new Thickness(0);
-            b.Cursor = System.Windows.Input.Cursors.Hand;
+            b.Cursor = Cursors.Hand;
             return b;
         }
     }
@@ -243,8 +237,7 @@ namespace SolvaLio.PhotoHelper
             msg.Text = message;
             msg.FontFamily = Palette.FontMedium;
             msg.FontSize = 13;
-            msg.Foreground = new System.Windows.Media.SolidColorBrush(
-                (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#333333"));
+            msg.Foreground = Palette.BrushFgBody;
             Grid.SetRow(msg, 0);
             g.Children.Add(msg);
 
@@ -254,7 +247,7 @@ namespace SolvaLio.PhotoHelper
             btns.Margin = new Thickness(0, 18, 0, 0);
             Grid.SetRow(btns, 1);
 
-            Button ok = ConfirmDialog.DlgButton("知道了", "#F97316", System.Windows.Media.Brushes.White);
+            Button ok = ConfirmDialog.DlgButton("知道了", Palette.ORANGE, Palette.BrushWhite);
             // This uses Close instead of DialogResult, so it works whether or not the dialog was
             // shown modally.
             ok.Click += delegate { Close(); };

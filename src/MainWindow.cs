@@ -4,6 +4,7 @@ using System.Text;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
 
 namespace SolvaLio.PhotoHelper
@@ -375,7 +376,7 @@ namespace SolvaLio.PhotoHelper
             b.Background = Brushes.Transparent;
             b.BorderThickness = new Thickness(0);
             b.Foreground = Palette.BrushOrangeText;
-            b.Cursor = System.Windows.Input.Cursors.Hand;
+            b.Cursor = Cursors.Hand;
             b.VerticalAlignment = VerticalAlignment.Center;
             return b;
         }
