@@ -78,7 +78,7 @@ namespace SolvaLio.PhotoHelper
                 {
                     // Disposing closes this process's handle. The name disappears once no process
                     // holds it.
-                    if (mutex != null) ((IDisposable)mutex).Dispose();
+                    if (mutex != null) mutex.Dispose();
                 }
             }
             catch (Exception ex)
@@ -118,7 +118,7 @@ namespace SolvaLio.PhotoHelper
             // StaticResource is resolved in document order. ThumbTpl must therefore come before
             // the bar templates, and they must come before the triggers. ScrollBar looks up
             // PART_Track by that name to wire thumb dragging to its Value.
-            const string X =
+            const string Xaml =
                 "<Style xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\"\r\n" +
                 "       xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\"\r\n" +
                 "       TargetType=\"{x:Type ScrollBar}\">\r\n" +
@@ -156,7 +156,7 @@ namespace SolvaLio.PhotoHelper
                 "    </Trigger>\r\n" +
                 "  </Style.Triggers>\r\n" +
                 "</Style>";
-            return (Style)XamlReader.Parse(X);
+            return (Style)XamlReader.Parse(Xaml);
         }
 
         /// <summary>
@@ -240,10 +240,9 @@ namespace SolvaLio.PhotoHelper
             IntPtr found = IntPtr.Zero;
             try
             {
-                EnumProc proc = null;
                 // The proc variable keeps the delegate referenced for the whole synchronous
                 // EnumWindows call, so it cannot be collected while native code calls it.
-                proc = delegate(IntPtr h, IntPtr l)
+                EnumProc proc = delegate(IntPtr h, IntPtr l)
                 {
                     uint pid;
                     GetWindowThreadProcessId(h, out pid);

@@ -21,7 +21,7 @@ namespace SolvaLio.PhotoHelper
         public const string DonateUrl = "https://www.sorter-app.example/#donate";
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-        private static extern int GetCurrentPackageFullName(ref uint length, System.Text.StringBuilder name);
+        private static extern int GetCurrentPackageFullName(ref uint length, StringBuilder name);
 
         /// <summary>
         /// -1 means not yet checked, 0 means not packaged, 1 means packaged. After the first read
