@@ -44,7 +44,7 @@ namespace SolvaLio.PhotoHelper
     /// </summary>
     public sealed class Classifier
     {
-        private readonly ClassifyOptions _o;
+        private readonly ClassifyOptions _options;
         /// <summary>
         /// The field is volatile because Cancel is called from another thread while Run loops on
         /// the background thread.
@@ -53,7 +53,7 @@ namespace SolvaLio.PhotoHelper
 
         public Classifier(ClassifyOptions options)
         {
-            _o = options;
+            _options = options;
         }
 
         public void Cancel()
@@ -69,12 +69,12 @@ namespace SolvaLio.PhotoHelper
 
             // A source whose listing throws adds no files. The error text keeps only the last
             // failing source.
-            foreach (string src in _o.Sources)
+            foreach (string src in _options.Sources)
             {
                 if (!Directory.Exists(src)) continue;
                 try
                 {
-                    if (_o.IncludeSubfolders)
+                    if (_options.IncludeSubfolders)
                     {
                         string[] files = Directory.GetFiles(src, "*", SearchOption.AllDirectories);
                         for (int i = 0; i < files.Length; i++)
@@ -104,18 +104,18 @@ namespace SolvaLio.PhotoHelper
             DateTime t0 = DateTime.Now;
             ClassifyResult r = new ClassifyResult();
 
-            string f;
-            List<string> files = Scan(out f);
+            string scanError;
+            List<string> files = Scan(out scanError);
             r.Total = files.Count;
             // A scan error is fatal only when nothing was found. If some files were listed, the
             // run goes on and the error is dropped.
-            if (!string.IsNullOrEmpty(f) && r.Total == 0)
+            if (!string.IsNullOrEmpty(scanError) && r.Total == 0)
             {
-                r.FatalError = f;
+                r.FatalError = scanError;
                 return r;
             }
 
-            string root = _o.Output;
+            string root = _options.Output;
             try
             {
                 Directory.CreateDirectory(root);
@@ -167,7 +167,7 @@ namespace SolvaLio.PhotoHelper
                     {
                         // Neither Move nor Copy overwrites. A file appearing at outFile after the
                         // Exists check makes the call throw, and the image counts as failed.
-                        if (_o.Op == FileOp.Move)
+                        if (_options.Op == FileOp.Move)
                             File.Move(path, outFile);
                         else
                             File.Copy(path, outFile, false);    // false = 不覆盖
@@ -198,7 +198,7 @@ namespace SolvaLio.PhotoHelper
         /// <summary>按选项算出这张照片归入哪一组</summary>
         private string GroupName(PhotoInfo info)
         {
-            switch (_o.Group)
+            switch (_options.Group)
             {
                 case GroupMode.Orientation: return info.OrientationGroup;
                 case GroupMode.Resolution:  return info.ResolutionGroup;
@@ -209,7 +209,7 @@ namespace SolvaLio.PhotoHelper
 
         private string SubName(PhotoInfo info, string path)
         {
-            if (_o.Sub == SubMode.None) return "";
+            if (_options.Sub == SubMode.None) return "";
 
             DateTime t;
             // If reading the time throws, the current time is used, so the photo lands under the
@@ -217,7 +217,7 @@ namespace SolvaLio.PhotoHelper
             try { t = info.EffectiveTime(File.GetLastWriteTime(path)); }
             catch (Exception) { t = DateTime.Now; }
 
-            switch (_o.Sub)
+            switch (_options.Sub)
             {
                 case SubMode.Year:      return t.Year.ToString();
                 // The "/" makes Path.Combine and CreateDirectory build nested folders. The "00"
