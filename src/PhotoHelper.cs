@@ -65,7 +65,7 @@ namespace SolvaLio.PhotoHelper
         {
             try
             {
-                string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "元圭照片助手");
+                string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppInfo.DataDirName);
                 Directory.CreateDirectory(dir);
                 string path = Path.Combine(dir, fileName);
                 // 若文件缺失或体积异常小，则从嵌入资源提取写盘
@@ -459,8 +459,8 @@ namespace SolvaLio.PhotoHelper
                     if (info.TakenAt == null || tag == 0x9003)
                     {
                         // 字符串指针：>4 字节则值在文件更后的某处
-                        uint dataOff = (uint)(cnt > 4 ? (int)ReadU32(b, len, valAt, little) : valAt);
-                        int datAbs = baseOff + (int)dataOff;
+                        int dataOff = cnt > 4 ? (int)ReadU32(b, len, valAt, little) : valAt;
+                        int datAbs = baseOff + dataOff;
                         DateTime t;
                         if (TryParseExifTime(b, len, datAbs, out t))
                         {
